@@ -11,7 +11,7 @@ using System.Threading;
 
 using EF5.DataTables;
 using EF5.FileSecurity;
-using VelvaZoDotCom.Diagnostics.ExTrace;
+using EARfit5.Database;
 
 using EARfit5.DatabaseConversionUtils;
 
@@ -118,7 +118,7 @@ namespace EARfit5.ConvertSDFToNoSQL
             // Create filenames for new and old database.
 
             string origDatabaseName = DatabaseName;
-            string nameOnly = Path.ChangeExtension(origDatabaseName, String.Empty);
+            string nameOnly = Path.ChangeExtension(origDatabaseName, null);
 
             string tempDatabaseName    = EF5FileSecurity.CombinePath(EARfit5.Database.BaseDB.BaseDatabaseDirectory, temporaryDatabaseName);
             string backupDatabaseName  = EF5FileSecurity.CombinePath(EARfit5.Database.BaseDB.BaseDatabaseDirectory, nameOnly);

@@ -1,18 +1,8 @@
 using System;
-using EARfit5.EARfitModels.Model;
-using EARfit5.EARfitModels.DAL;
 using EF5.DataTables;
 using System.Data.Common;
 using EF5;
 using EF5.FileSecurity;
-using EF5.DataTables.EARTables;
-using EF5.DataTables.LOCTables;
-using EF5.DataTables.REGLTables;
-using EF5.DataTables.REGNTables;
-using EF5.DataTables.REGPTables;
-using EF5.DataTables.RLWTables;
-using EF5.DataTables.WinNRTables;
-using EF5.DataTables.MaPPSTables;
 using System.Data.SqlServerCe;
 
 namespace EARfit5.ConvertSDFToNoSQL

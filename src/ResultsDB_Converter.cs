@@ -47,7 +47,7 @@ namespace EARfit5.ConvertSDFToNoSQL
 
                 // Uses the fixed placeholder serial number. If a real speaker already has that
                 // serial number, the Add to the dictionary below throws.
-                Speaker unknownSpeaker = new Speaker { SpeakerSN = UnknownSpeakerSN };
+                Speaker unknownSpeaker = new Speaker { SpeakerSN = UnknownSpeakerSN, ApplicationId = SynchronizationDALManager.Instance.ApplicationId };
                 // The ID is set here because sessions take speakerLookup[...].Id to link to the
                 // speaker.
                 unknownSpeaker.Id = Guid.NewGuid();
