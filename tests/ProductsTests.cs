@@ -179,6 +179,8 @@ namespace ConvertSDFToNoSQL.Tests
         [Fact]
         public void StoreUpdateReplacesTheSameIdAndGivesDefaultIdsNewOnes()
         {
+            // Enough items that LiteDB checkpoints its log while the store is open.
+            ProductsDB.Instance.SizeListUpdate(Enumerable.Range(100, 2000).Select(id => new Size { Id = id }).ToList());
             ProductsDB.Instance.SizeListUpdate(new List<Size> { new Size { Id = 7, DefaultCaption = "Small" } });
             Size added = new Size { DefaultCaption = "Large" };
             ProductsDB.Instance.SizeListUpdate(new List<Size> { new Size { Id = 7, DefaultCaption = "Medium" }, added });
@@ -191,7 +193,7 @@ namespace ConvertSDFToNoSQL.Tests
             Assert.NotEqual(7, added.Id);
             Assert.NotEqual(Guid.Empty, company.Id);
             List<Size> sizes = Stored<Size>("Products");
-            Assert.Equal(2, sizes.Count);
+            Assert.Equal(2002, sizes.Count);
             Assert.Equal("Medium", sizes.Single(s => s.Id == 7).DefaultCaption);
             Assert.Equal("Large", sizes.Single(s => s.Id == added.Id).DefaultCaption);
             Assert.Equal(company.Id, Stored<Company>("Results").Single().Id);

@@ -16,6 +16,8 @@ namespace EARfit5.Database
         private readonly string _fileName;
         private string _databaseName;
         private LiteDatabase _database;
+        private Stream _dataStream;
+        private Stream _logStream;
 
         protected DocumentStore(string databaseName)
         {
@@ -46,12 +48,16 @@ namespace EARfit5.Database
             if (_database != null)
             {
                 _database.Dispose();
+                _dataStream.Dispose();
+                _logStream.Dispose();
                 _database = null;
             }
         }
 
         /// <summary>
-        /// The open database, creating its folder and file when needed.
+        /// The open database, creating its folder and file when needed. The store opens the data
+        /// file and LiteDB's log file beside it itself: under Mono, the separate read streams of
+        /// LiteDB's own file handling read stale data once the log grows.
         /// </summary>
         protected LiteDatabase Database
         {
@@ -60,8 +66,9 @@ namespace EARfit5.Database
                 if (_database == null)
                 {
                     BaseDB.CreateDirectory(Path.GetDirectoryName(FileName));
-                    _database = new LiteDatabase(new ConnectionString { Filename = FileName },
-                        new BsonMapper { EmptyStringToNull = false, TrimWhitespace = false });
+                    _dataStream = new FileStream(FileName, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+                    _logStream = new FileStream(Path.ChangeExtension(FileName, null) + "-log.db", FileMode.OpenOrCreate, FileAccess.ReadWrite);
+                    _database = new LiteDatabase(_dataStream, new BsonMapper { EmptyStringToNull = false, TrimWhitespace = false }, _logStream);
                 }
                 return _database;
             }
