@@ -254,9 +254,10 @@ namespace EARfit5.ConvertSDFToNoSQL
                 this.Text, MessageBoxButtons.YesNo);
             if (result == DialogResult.Yes)
             {
-                // Exit code 3 marks a user cancel; it is set before the form closes.
-                Environment.ExitCode = 3;
+                // Exit code 3 marks a user cancel. The process ends here, so the conversion thread
+                // stops with it instead of reporting to a closed form.
                 System.Console.WriteLine("User cancelled database conversion.");
+                Environment.Exit(3);
             }
             return result == DialogResult.Yes; 
         }

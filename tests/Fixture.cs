@@ -83,18 +83,24 @@ namespace ConvertSDFToNoSQL.Tests
         }
 
         /// <summary>
+        /// Starts a command with the arguments, what it prints to be read.
+        /// </summary>
+        protected static Process Start(string command, params string[] arguments)
+        {
+            return Process.Start(new ProcessStartInfo(command, string.Join(" ", arguments.Select(a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            });
+        }
+
+        /// <summary>
         /// Runs the built program with the arguments; gives its exit code and what it printed.
         /// </summary>
         protected static int Run(out string output, params string[] arguments)
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConvertSDFToNoSQL.exe");
-            ProcessStartInfo start = new ProcessStartInfo("mono",
-                string.Join(" ", new[] { exe }.Concat(arguments).Select(a => "\"" + a + "\"")))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-            };
-            using (Process process = Process.Start(start))
+            using (Process process = Start("mono", new[] { exe }.Concat(arguments).ToArray()))
             {
                 output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();

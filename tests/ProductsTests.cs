@@ -169,8 +169,7 @@ namespace ConvertSDFToNoSQL.Tests
 
         private static string Mode(string file)
         {
-            using (System.Diagnostics.Process stat = System.Diagnostics.Process.Start(
-                new System.Diagnostics.ProcessStartInfo("stat", "-c %A \"" + file + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            using (System.Diagnostics.Process stat = Start("stat", "-c", "%A", file))
             {
                 return stat.StandardOutput.ReadToEnd().Trim();
             }

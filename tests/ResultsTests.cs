@@ -137,14 +137,39 @@ namespace ConvertSDFToNoSQL.Tests
                 left.ApplicationId, first.ApplicationId, fitTest.ApplicationId }, id => Assert.Equal(applicationId, id));
         }
 
-        [Fact]
-        public void CancelButtonAnsweredYesClosesTheWindow()
+        private static string[] Windows()
         {
-            WriteSdf("Results.sdf", "Results16.sql");
-            string output = Captured(() =>
-                RunWindow(form => ((Button)form.Controls.Find("btnCancel", false)[0]).PerformClick(), "Yes"));
-            Assert.Equal(3, Environment.ExitCode);
-            Assert.Contains("User cancelled database conversion.", output);
+            using (System.Diagnostics.Process search = Start("xdotool", "search", "--name", "Convert"))
+            {
+                return search.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            }
+        }
+
+        [Fact]
+        public void CancelButtonAnsweredYesEndsTheProgram()
+        {
+            WriteSdf("Results.sdf", "Results16.sql", "WITH RECURSIVE n(i) AS (SELECT 10 UNION ALL SELECT i + 1 FROM n " +
+                "WHERE i < 20000) INSERT INTO Tbl_FitTest (fitTestID, SessionID) SELECT i, 1 FROM n");
+            using (System.Diagnostics.Process program = Start("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConvertSDFToNoSQL.exe"), Folder))
+            {
+                // Return presses the window's focused Cancel button, then the question's Yes.
+                string[] windows = Windows();
+                for (int tries = 0; windows.Length < 2 && tries < 300; tries++, windows = Windows())
+                {
+                    Thread.Sleep(100);
+                    if (windows.Length == 1)
+                    {
+                        Start("xdotool", "key", "--window", windows[0], "Return").WaitForExit();
+                    }
+                }
+                Start("xdotool", "key", "--window", windows.Last(), "Return").WaitForExit();
+                string output = program.StandardOutput.ReadToEnd();
+                program.WaitForExit();
+
+                Assert.Equal(3, program.ExitCode);
+                Assert.Contains("User cancelled database conversion.", output);
+                Assert.True(File.Exists(PathOf("Results.sdf")));
+            }
         }
 
         [Fact]
