@@ -38,7 +38,7 @@ namespace EARfit5.Database
         /// <summary>
         /// The store's file in its folder.
         /// </summary>
-        public string FileName
+        private string FileName
         {
             get { return Path.Combine(BaseDB.BaseDatabaseDirectory, Path.ChangeExtension(_databaseName, null), _fileName); }
         }

@@ -9,16 +9,9 @@ namespace EarFit5NoSqlUpdate
     /// </summary>
     class ChangeColumnTypeCommandRequest : ColumnChangeRequest
     {
-        private readonly Type _type;
-        protected readonly int _width;
-        private readonly bool _identity;
-
         internal ChangeColumnTypeCommandRequest(string tableName, string columnName, Type type, int width, bool identity)
-            : base(tableName, columnName)
+            : base(tableName, columnName, type, width, identity)
         {
-            _type = type;
-            _width = width;
-            _identity = identity;
         }
 
         internal override bool HasPreconditionBeenSatisfied(IDbConnection conn, IDbTransaction trans)
@@ -29,10 +22,10 @@ namespace EarFit5NoSqlUpdate
         internal override bool ProcessConversion(IDbConnection connection, IDbTransaction trans)
         {
             string temporaryColumn = _columnName + "_Converting";
-            AddColumn(connection, trans, temporaryColumn, _type, _width, false);
+            AddColumn(connection, trans, temporaryColumn, false);
             CopyColumn(connection, trans, _columnName, temporaryColumn);
             DropColumn(connection, trans, _columnName);
-            AddColumn(connection, trans, _columnName, _type, _width, _identity);
+            AddColumn(connection, trans, _columnName, _identity);
             CopyColumn(connection, trans, temporaryColumn, _columnName);
             DropColumn(connection, trans, temporaryColumn);
             return true;

@@ -24,11 +24,20 @@ namespace EarFit5NoSqlUpdate
 
         protected readonly string _tableName;
         protected readonly string _columnName;
+        protected readonly Type _type;
+        protected readonly int _width;
+        protected readonly bool _identity;
 
-        protected ColumnChangeRequest(string tableName, string columnName)
+        /// <summary>
+        /// The type, width and identity are those of the column that the request adds.
+        /// </summary>
+        protected ColumnChangeRequest(string tableName, string columnName, Type type = null, int width = 0, bool identity = false)
         {
             _tableName = tableName;
             _columnName = columnName;
+            _type = type;
+            _width = width;
+            _identity = identity;
         }
 
         protected string Table
@@ -42,13 +51,12 @@ namespace EarFit5NoSqlUpdate
         }
 
         /// <summary>
-        /// The column's definition: its SQL type (nvarchar(width) for a string), IDENTITY for an
+        /// Adds a column of the request's SQL type (nvarchar(width) for a string), IDENTITY for an
         /// identity column, then the given constraints.
         /// </summary>
-        protected void AddColumn(IDbConnection conn, IDbTransaction trans, string columnName, Type type, int width,
-            bool identity, string constraints = "NULL")
+        protected void AddColumn(IDbConnection conn, IDbTransaction trans, string columnName, bool identity, string constraints = "NULL")
         {
-            string sqlType = SqlTypes[type] + (type == typeof(string) ? "(" + width + ")" : string.Empty);
+            string sqlType = SqlTypes[_type] + (_type == typeof(string) ? "(" + _width + ")" : string.Empty);
             ExecuteNonQuery(conn, trans, string.Format("ALTER TABLE {0} ADD [{1}] {2}{3} {4}",
                 Table, columnName, sqlType, identity ? " IDENTITY(1,1)" : string.Empty, constraints));
         }

@@ -9,18 +9,12 @@ namespace EarFit5NoSqlUpdate
     /// </summary>
     class CreateDatabaseColumnRequestWithDefaultData : ColumnChangeRequest
     {
-        private readonly Type _type;
-        private readonly int _width;
-        private readonly bool _identity;
         private readonly object _defaultValue;
         private readonly bool _allowNull;
 
         internal CreateDatabaseColumnRequestWithDefaultData(string tableName, string columnName, Type type, int width,
-            bool identity, object defaultValue, bool allowNull) : base(tableName, columnName)
+            bool identity, object defaultValue, bool allowNull) : base(tableName, columnName, type, width, identity)
         {
-            _type = type;
-            _width = width;
-            _identity = identity;
             _defaultValue = defaultValue;
             _allowNull = allowNull;
         }
@@ -37,7 +31,7 @@ namespace EarFit5NoSqlUpdate
             {
                 constraints = "DEFAULT " + Literal(_defaultValue) + " " + constraints;
             }
-            AddColumn(connection, trans, _columnName, _type, _width, _identity, constraints);
+            AddColumn(connection, trans, _columnName, _identity, constraints);
             if (_defaultValue != null)
             {
                 ExecuteNonQuery(connection, trans, string.Format("UPDATE {0} SET [{1}] = @value", Table, _columnName),

@@ -10,18 +10,12 @@ namespace EarFit5NoSqlUpdate
     /// </summary>
     class CreateDatabaseColumnRequestWithGeneratedData : ColumnChangeRequest
     {
-        private readonly Type _type;
-        private readonly int _width;
-        private readonly bool _identity;
         private readonly string _keyColumn;
         private readonly Func<object[], object> _generator;
 
         internal CreateDatabaseColumnRequestWithGeneratedData(string tableName, string columnName, Type type, int width,
-            bool identity, string keyColumn, Func<object[], object> generator) : base(tableName, columnName)
+            bool identity, string keyColumn, Func<object[], object> generator) : base(tableName, columnName, type, width, identity)
         {
-            _type = type;
-            _width = width;
-            _identity = identity;
             _keyColumn = keyColumn;
             _generator = generator;
         }
@@ -33,7 +27,7 @@ namespace EarFit5NoSqlUpdate
 
         internal override bool ProcessConversion(IDbConnection connection, IDbTransaction trans)
         {
-            AddColumn(connection, trans, _columnName, _type, _width, _identity);
+            AddColumn(connection, trans, _columnName, _identity);
             string update = string.Format("UPDATE {0} SET [{1}] = @value WHERE [{2}] = @key", Table, _columnName, _keyColumn);
             foreach (EF5DataRow row in ExecuteQuery(connection, trans, "SELECT * FROM " + Table).Rows)
             {

@@ -10,17 +10,11 @@ namespace EarFit5NoSqlUpdate
     class DuplicateDatabaseColumnRequest : ColumnChangeRequest
     {
         protected readonly string _newColumnName;
-        private readonly Type _type;
-        private readonly int _width;
-        private readonly bool _identity;
 
         internal DuplicateDatabaseColumnRequest(string tableName, string columnName, string newColumnName, Type type,
-            int width, bool identity) : base(tableName, columnName)
+            int width, bool identity) : base(tableName, columnName, type, width, identity)
         {
             _newColumnName = newColumnName;
-            _type = type;
-            _width = width;
-            _identity = identity;
         }
 
         internal override bool HasPreconditionBeenSatisfied(IDbConnection conn, IDbTransaction trans)
@@ -30,7 +24,7 @@ namespace EarFit5NoSqlUpdate
 
         internal override bool ProcessConversion(IDbConnection connection, IDbTransaction trans)
         {
-            AddColumn(connection, trans, _newColumnName, _type, _width, _identity);
+            AddColumn(connection, trans, _newColumnName, _identity);
             CopyColumn(connection, trans, _columnName, _newColumnName);
             return true;
         }
