@@ -9,22 +9,30 @@ namespace EARfit5.Database
     public class SynchronizationDALManager
     {
         private const string ApplicationIdFile = "ApplicationId.txt";
+        private string _file;
+        private Guid _applicationId;
 
         public static SynchronizationDALManager Instance { get; } = new SynchronizationDALManager();
 
         /// <summary>
-        /// A Guid for this installation, made once and kept in a file in BaseDatabaseDirectory.
+        /// A Guid for this installation, made once and kept in a file in BaseDatabaseDirectory;
+        /// read from the file once for each folder.
         /// </summary>
         public Guid ApplicationId
         {
             get
             {
                 string file = Path.Combine(BaseDB.BaseDatabaseDirectory, ApplicationIdFile);
-                if (!File.Exists(file))
+                if (file != _file)
                 {
-                    File.WriteAllText(file, Guid.NewGuid().ToString());
+                    if (!File.Exists(file))
+                    {
+                        File.WriteAllText(file, Guid.NewGuid().ToString());
+                    }
+                    _applicationId = Guid.Parse(File.ReadAllText(file));
+                    _file = file;
                 }
-                return Guid.Parse(File.ReadAllText(file));
+                return _applicationId;
             }
         }
     }
