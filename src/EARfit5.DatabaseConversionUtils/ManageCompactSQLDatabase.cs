@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using System.Linq;
 using System.Data;
 using System.Data.SqlServerCe;
 using EF5.DataTables;
@@ -20,19 +20,13 @@ namespace EARfit5.DatabaseConversionUtils
             using (SqlCeConnection connection = new SqlCeConnection(ConnectionStringMaker.ConnectionString(databaseFile, password)))
             {
                 connection.Open();
-                List<string> tableNames = new List<string>();
+                DataTable tables;
                 using (IDbCommand command = connection.CreateCommand())
                 {
                     command.CommandText = "SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'TABLE'";
-                    using (IDataReader reader = command.ExecuteReader())
-                    {
-                        while (reader.Read())
-                        {
-                            tableNames.Add(reader.GetString(0));
-                        }
-                    }
+                    tables = ReadTable(command, "Tables");
                 }
-                foreach (string tableName in tableNames)
+                foreach (string tableName in tables.Rows.Cast<DataRow>().Select(row => (string)row[0]))
                 {
                     using (IDbCommand command = connection.CreateCommand())
                     {
