@@ -46,6 +46,7 @@ namespace ConvertSDFToNoSQL.Tests
                 }
                 Application.Run(form);
             });
+            thread.IsBackground = true;
             thread.Start();
             Assert.True(thread.Join(60000));
             return texts;
@@ -137,12 +138,25 @@ namespace ConvertSDFToNoSQL.Tests
                 left.ApplicationId, first.ApplicationId, fitTest.ApplicationId }, id => Assert.Equal(applicationId, id));
         }
 
-        private static string[] Windows()
+        /// <summary>
+        /// The X windows whose name holds the text, waiting up to 15 s for one that is not in the
+        /// known ones.
+        /// </summary>
+        private static string[] NewWindows(string name, string[] known)
         {
-            using (System.Diagnostics.Process search = Start("xdotool", "search", "--name", "Convert"))
+            for (int tries = 0; tries < 300; tries++)
             {
-                return search.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                using (System.Diagnostics.Process search = Start("xdotool", "search", "--name", name))
+                {
+                    string[] found = search.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Except(known).ToArray();
+                    if (found.Length > 0)
+                    {
+                        return found;
+                    }
+                }
+                Thread.Sleep(50);
             }
+            throw new TimeoutException("No new window named " + name);
         }
 
         [Fact]
@@ -152,22 +166,19 @@ namespace ConvertSDFToNoSQL.Tests
                 "WHERE i < 20000) INSERT INTO Tbl_FitTest (fitTestID, SessionID) SELECT i, 1 FROM n");
             using (System.Diagnostics.Process program = Start("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConvertSDFToNoSQL.exe"), Folder))
             {
-                // Return presses the window's focused Cancel button, then the question's Yes.
-                string[] windows = Windows();
-                for (int tries = 0; windows.Length < 2 && tries < 300; tries++, windows = Windows())
+                var output = program.StandardOutput.ReadToEndAsync();
+                // Once the conversion has named the folder in the title, Return presses the
+                // window's focused Cancel button, then the Yes of the question that it opens.
+                string[] window = NewWindows("Converting E-A-Rfit", new string[0]);
+                Start("xdotool", "key", "--window", window[0], "Return").WaitForExit();
+                Start("xdotool", "key", "--window", NewWindows("Convert", window)[0], "Return").WaitForExit();
+                if (!program.WaitForExit(60000))
                 {
-                    Thread.Sleep(100);
-                    if (windows.Length == 1)
-                    {
-                        Start("xdotool", "key", "--window", windows[0], "Return").WaitForExit();
-                    }
+                    program.Kill();
                 }
-                Start("xdotool", "key", "--window", windows.Last(), "Return").WaitForExit();
-                string output = program.StandardOutput.ReadToEnd();
-                program.WaitForExit();
 
                 Assert.Equal(3, program.ExitCode);
-                Assert.Contains("User cancelled database conversion.", output);
+                Assert.Contains("User cancelled database conversion.", output.Result);
                 Assert.True(File.Exists(PathOf("Results.sdf")));
             }
         }
