@@ -162,8 +162,9 @@ namespace EARfit5.ConvertSDFToNoSQL
             }
 
             // Derived classes write to the folder named by DatabaseName, so pointing it at temp
-            // keeps the live store unchanged until conversion succeeds. The original name is only
-            // set back after a successful move.
+            // keeps the live store unchanged until conversion succeeds. The original name is set
+            // back after a successful move, or when the conversion or the backup of the old store
+            // fails.
             DatabaseName = tempDatabaseName;
             try
             {
@@ -175,25 +176,36 @@ namespace EARfit5.ConvertSDFToNoSQL
             catch (Exception ex)
             {
                 SetStageStatusText(logger, Translate(logger, "Database file could not be converted to internal models") + ": " + ex.Message);
+                // Setting the name back also releases the temp store's files.
+                DatabaseName = origDatabaseName;
                 return false;
             }
 
             //-------------------------------------------------------------------------------------------------------------
             // Move old database to backup directory.
 
-            if (origDi.Exists)
+            try
             {
-                if (Directory.Exists(backupDatabaseDBName))
+                if (origDi.Exists)
                 {
-                    foreach (string filename in Directory.GetFiles(backupDatabaseDBName))
+                    if (Directory.Exists(backupDatabaseDBName))
                     {
-                        File.Delete(filename);
+                        foreach (string filename in Directory.GetFiles(backupDatabaseDBName))
+                        {
+                            File.Delete(filename);
+                        }
+                        Directory.Delete(backupDatabaseDBName);
                     }
-                    Directory.Delete(backupDatabaseDBName);
-                }
 
-                EARfit5.Database.BaseDB.CreateDirectory(backupDirectorySDFName);
-                Directory.Move(backupDatabaseName, backupDatabaseDBName);
+                    EARfit5.Database.BaseDB.CreateDirectory(backupDirectorySDFName);
+                    Directory.Move(backupDatabaseName, backupDatabaseDBName);
+                }
+            }
+            catch (Exception ex)
+            {
+                SetStageStatusText(logger, Translate(logger, "Database file could not be backed up") + ": " + ex.Message);
+                DatabaseName = origDatabaseName;
+                return false;
             }
 
             //-------------------------------------------------------------------------------------------------------------

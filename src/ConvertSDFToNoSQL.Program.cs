@@ -66,7 +66,7 @@ namespace EARfit5.ConvertSDFToNoSQL
 			{
 				var DB_Converter = new ProductsDB_Converter();
 				// No logger is passed in headless mode.
-				DB_Converter.ConvertProductsDatabase(null);
+				Environment.ExitCode = DB_Converter.ConvertProductsDatabase(null) ? 0 : -2;
 			}
 
 			if (!skipUI)

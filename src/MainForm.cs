@@ -20,6 +20,10 @@ namespace EARfit5.ConvertSDFToNoSQL
         private Label lblTotalProgress;
 
         private bool _conversionCompleted;
+        /// <summary>
+        /// Set once a cancel is confirmed; the conversion thread stops at its next progress report.
+        /// </summary>
+        private volatile bool _cancelRequested;
         private void InitializeComponent()
         {
             this.lblStage = new System.Windows.Forms.Label();
@@ -138,7 +142,7 @@ namespace EARfit5.ConvertSDFToNoSQL
 
                 // Exit codes: 0 success, -2 converter returned false, 2 exception thrown, 3 user
                 // cancelled.
-                Environment.ExitCode = retCode ? 0 : -2;
+                Environment.ExitCode = retCode ? 0 : _cancelRequested ? 3 : -2;
             }
             catch (Exception ex)
             {
@@ -216,6 +220,9 @@ namespace EARfit5.ConvertSDFToNoSQL
         {
             if (this.pbStageElement.InvokeRequired)
             {
+                // A confirmed cancel stops the conversion before its next stage.
+                if (_cancelRequested)
+                    throw new OperationCanceledException();
                 this.pbStageElement.Invoke(new VoidDelegateWithRanges(SetElementProgressLimits), min, max);
                 return;
             }
@@ -235,6 +242,9 @@ namespace EARfit5.ConvertSDFToNoSQL
         {
             if (this.pbStageElement.InvokeRequired)
             {
+                // A confirmed cancel stops the conversion before its next row.
+                if (_cancelRequested)
+                    throw new OperationCanceledException();
                 this.pbStageElement.Invoke(new VoidDelegateWithInt(SetStageElementProgress), count);
                 return;
             }
@@ -254,12 +264,12 @@ namespace EARfit5.ConvertSDFToNoSQL
                 this.Text, MessageBoxButtons.YesNo);
             if (result == DialogResult.Yes)
             {
-                // Exit code 3 marks a user cancel. The process ends here, so the conversion thread
-                // stops with it instead of reporting to a closed form.
+                // The form stays open until the conversion thread has stopped, before the store
+                // is replaced; Run then closes it, with exit code 3 for a user cancel.
                 System.Console.WriteLine("User cancelled database conversion.");
-                Environment.Exit(3);
+                _cancelRequested = true;
             }
-            return result == DialogResult.Yes; 
+            return false; 
         }
 
         private void btnCancel_Click(object sender, EventArgs e)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using EF5.DataTables;
 using System.Data.Common;
 using EF5;
@@ -14,7 +15,7 @@ namespace EARfit5.ConvertSDFToNoSQL
     public class ManageInvalidIDs<T>
     {
         /// <summary>
-        /// Last id seen; a row with the default id reuses it.
+        /// Last new id given; the next row with the default id gets the one after it.
         /// </summary>
         private T lastValue;
 
@@ -29,19 +30,18 @@ namespace EARfit5.ConvertSDFToNoSQL
                     //Search the existing list to find the last id
                     foreach (EF5DataRow row in rows)
                     {
-                        // Takes the first non-default id found in the rows; if every row holds the
-                        // default, lastValue stays the default.
-                        lastValue = (T)row[columnName];
-                        if (!lastValue.Equals(default(T)))
-                            break;
+                        // Takes the highest id found in the rows; if every row holds the default,
+                        // lastValue stays the default.
+                        T rowId = (T)row[columnName];
+                        if (Comparer<T>.Default.Compare(rowId, lastValue) > 0)
+                            lastValue = rowId;
                     }
                 }
                 //Assign new id to this row
-                id = lastValue;
+                id = (T)Convert.ChangeType(Convert.ToInt64(lastValue) + 1, typeof(T));
+                // Stored for the next call, so each invalid id gets an id that no row holds.
+                lastValue = id;
             }
-            // Stored for the next call, so a run of invalid ids after a valid id of 7 all become
-            // 7.
-            lastValue = id;
             return id;
         }
     }

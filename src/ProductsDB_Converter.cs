@@ -44,13 +44,13 @@ namespace EARfit5.ConvertSDFToNoSQL
 			ProductsDB.Instance.Close();
 		}
 
-		public void ConvertProductsDatabase(IAmConverterLogger logger)
+		public bool ConvertProductsDatabase(IAmConverterLogger logger)
 		{
 			// Points the shared ProductsDB instance at the .sdf file of the same name, so the old
 			// file is read. The new name stays on the singleton after the call, for anything that
 			// uses ProductsDB later.
 			this.DatabaseName = Path.ChangeExtension(ProductsDB.Instance.DatabaseName, ".sdf");
-			ConvertDatabase<long>(logger, true);
+			return ConvertDatabase<long>(logger, true);
 		}
 
 		internal override void HandleVersionCheck(IAmConverterLogger logger, ConnectionPool pool)
@@ -509,10 +509,9 @@ namespace EARfit5.ConvertSDFToNoSQL
 				if (EF5FileSecurity.IsPathValid(imagePath))
 				{
 					BaseDB.CreateDirectory(imagePath);
-					// ChangeExtension replaces whatever follows the last dot in the name, so
-					// "Model_1.5" is written as "Model_1.jpg". WriteAllBytes overwrites any
-					// existing file.
-					fileName = Path.ChangeExtension(EF5FileSecurity.CombinePath(imagePath, name), ".jpg");
+					// The extension is added to the whole name, so "Model_1.5" is written as
+					// "Model_1.5.jpg". WriteAllBytes overwrites any existing file.
+					fileName = EF5FileSecurity.CombinePath(imagePath, name + ".jpg");
 					File.WriteAllBytes(fileName, image.ImageLarge);
 				}
 				else
@@ -527,7 +526,7 @@ namespace EARfit5.ConvertSDFToNoSQL
 				if (EF5FileSecurity.IsPathValid(imagePath))
 				{
 					BaseDB.CreateDirectory(imagePath);
-					fileName = Path.ChangeExtension(EF5FileSecurity.CombinePath(imagePath, name), ".jpg");
+					fileName = EF5FileSecurity.CombinePath(imagePath, name + ".jpg");
 					File.WriteAllBytes(fileName, image.ImageSmall);
 				}
 				else

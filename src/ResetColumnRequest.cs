@@ -1,3 +1,4 @@
+using System;
 using EF5.FileSecurity;
 using System.Data;
 using System.Data.SqlServerCe;
@@ -42,7 +43,7 @@ namespace EARfit5.ConvertSDFToNoSQL
             IDbDataParameter param = cmd.CreateParameter();
             param.ParameterName = "@default_value";
             cmd.Parameters.Add(param);
-            param.Value = _defaultValue;
+            param.Value = _defaultValue ?? DBNull.Value;
 
             // Any execution error is swallowed and the step still reports success, so a missing
             // table or column does not stop later requests.
@@ -53,6 +54,10 @@ namespace EARfit5.ConvertSDFToNoSQL
             catch
             {
                 //Blank as we just want to do as much as possible, all errors checked later.
+            }
+            finally
+            {
+                cmd.Dispose();
             }
                 
             return true;

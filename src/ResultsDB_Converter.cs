@@ -122,61 +122,67 @@ namespace EARfit5.ConvertSDFToNoSQL
         /// </summary>
         internal override void HandleVersionCheck(IAmConverterLogger logger, ConnectionPool pool)
         {
-            // Guards against re-entry. The flag is cleared only at the end of this block.
+            // Guards against re-entry. The flag is cleared when this block ends, even by an exception.
             if (_insideResultsHandleVersionCheck == false)
             {
                 _insideResultsHandleVersionCheck = true;
-
-                SetStageStatusText(logger, Translate(logger, "Updating database to latest version"), 0);
-
-                VersionResults version = GetResultsVersion_TblVersion();
-                // Packs major and minor into one comparable number, for example 15.3 becomes
-                // 150003 and 16.0 becomes 160000. This ordering holds only while minor stays below
-                // 10000.
-                int dbVersion = (version.Major * 10000) + version.Minor;
-                int currentVersion = (MajorVersion * 10000) + MinorVersion;
-
-                // A file newer than this code is reported, but the conversion is not stopped here.
-                if (dbVersion > currentVersion)
+                try
                 {
-                    SetStageStatusText(logger, string.Format(LanguageDB.Instance.GetValue("Results database has a newer version ({0}.{1}) than expected ({2}.{3})"), version.Major, version.Minor, MajorVersion, MinorVersion), 0);
-                }
-                else if (currentVersion > dbVersion)
-                {
-                    string detail = string.Format(LanguageDB.Instance.GetValue("Results database will be updated from {0}.{1} to {2}.{3}"), version.Major, version.Minor, MajorVersion, MinorVersion);
-                    SetStageStatusText(logger, detail, 0);
 
-                    // The pool is closed before the file is copied, so the copy is not taken while
-                    // the pool still has the file open.
-                    pool.Close();
+                    SetStageStatusText(logger, Translate(logger, "Updating database to latest version"), 0);
 
-                    // The .old copy sits next to the database file under the same name, so each
-                    // upgrade run replaces the previous backup.
-                    string networkFilePath = BaseDB.CreateDatabaseName(DatabaseName);
-                    string networkOldFilePath = Path.ChangeExtension(networkFilePath, ".old");
+                    VersionResults version = GetResultsVersion_TblVersion();
+                    // Packs major and minor into one comparable number, for example 15.3 becomes
+                    // 150003 and 16.0 becomes 160000. This ordering holds only while minor stays below
+                    // 10000.
+                    int dbVersion = (version.Major * 10000) + version.Minor;
+                    int currentVersion = (MajorVersion * 10000) + MinorVersion;
 
-                    // Remove it if it already exists.
-                    try { File.Delete(networkOldFilePath); }
-                    catch { }
-
-                    // If the backup copy fails, the failure is swallowed and the upgrade still
-                    // runs without a backup.
-                    try { File.Copy(networkFilePath, networkOldFilePath); }
-                    catch { }
-
-                    // The empty string is passed both here and to ProcessDatabaseChangeRequests
-                    // below.
-                    DatabaseChangeRequest[] rrmt = ResultsDatabaseConverter.BuildCommands(string.Empty);
-
-                    // A connection is taken from the pool after it was closed and is disposed once
-                    // the change requests have run.
-                    using (IDbConnection dbConnection = pool.Connection)
+                    // A file newer than this code is reported, but the conversion is not stopped here.
+                    if (dbVersion > currentVersion)
                     {
-                        this.ProcessDatabaseChangeRequests(rrmt, dbConnection, string.Empty);
+                        SetStageStatusText(logger, string.Format(LanguageDB.Instance.GetValue("Results database has a newer version ({0}.{1}) than expected ({2}.{3})"), version.Major, version.Minor, MajorVersion, MinorVersion), 0);
                     }
-                }
+                    else if (currentVersion > dbVersion)
+                    {
+                        string detail = string.Format(LanguageDB.Instance.GetValue("Results database will be updated from {0}.{1} to {2}.{3}"), version.Major, version.Minor, MajorVersion, MinorVersion);
+                        SetStageStatusText(logger, detail, 0);
 
-                _insideResultsHandleVersionCheck = false;
+                        // The pool is closed before the file is copied, so the copy is not taken while
+                        // the pool still has the file open.
+                        pool.Close();
+
+                        // The .old copy sits next to the database file under the same name, so each
+                        // upgrade run replaces the previous backup.
+                        string networkFilePath = BaseDB.CreateDatabaseName(DatabaseName);
+                        string networkOldFilePath = Path.ChangeExtension(networkFilePath, ".old");
+
+                        // Remove it if it already exists.
+                        try { File.Delete(networkOldFilePath); }
+                        catch { }
+
+                        // If the backup copy fails, the failure is swallowed and the upgrade still
+                        // runs without a backup.
+                        try { File.Copy(networkFilePath, networkOldFilePath); }
+                        catch { }
+
+                        // The empty string is passed both here and to ProcessDatabaseChangeRequests
+                        // below.
+                        DatabaseChangeRequest[] rrmt = ResultsDatabaseConverter.BuildCommands(string.Empty);
+
+                        // A connection is taken from the pool after it was closed and is disposed once
+                        // the change requests have run.
+                        using (IDbConnection dbConnection = pool.Connection)
+                        {
+                            this.ProcessDatabaseChangeRequests(rrmt, dbConnection, string.Empty);
+                        }
+                    }
+
+                }
+                finally
+                {
+                    _insideResultsHandleVersionCheck = false;
+                }
             }
         }
 

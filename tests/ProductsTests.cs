@@ -64,6 +64,14 @@ namespace ConvertSDFToNoSQL.Tests
             Assert.True(File.Exists(PathOf("backupDB", "Products", "Products.db")));
             Assert.Equal(2, Stored<Product>("Products", Path.Combine("backupDB", "Products")).Count);
             Assert.Equal(4, Stored<Product>("Products").Count);
+
+            // A backup folder that cannot be cleared fails the run, and the store and the file stay.
+            Directory.CreateDirectory(PathOf("backupDB", "Products", "held"));
+            Sql(PathOf("Products.sdf"), DataSql("Products.sql", 5));
+            Assert.Equal(254, Run(out output, Folder, "true"));
+            Assert.Contains("Database file could not be backed up", output);
+            Assert.Equal(4, Stored<Product>("Products").Count);
+            Assert.True(File.Exists(PathOf("Products.sdf")));
             Assert.Equal("SKU-3", ProductsDB.Instance.ProductGetSKU(3));
             Assert.Equal("SKU-1", ProductsDB.Instance.ProductGetSKU(1));
             Assert.Throws<KeyNotFoundException>(() => ProductsDB.Instance.ProductGetSKU(5));

@@ -168,10 +168,11 @@ namespace ConvertSDFToNoSQL.Tests
             {
                 var output = program.StandardOutput.ReadToEndAsync();
                 // Once the conversion has named the folder in the title, Return presses the
-                // window's focused Cancel button, then the Yes of the question that it opens.
-                string[] window = NewWindows("Converting E-A-Rfit", new string[0]);
+                // window's focused Cancel button, then the Yes of the question that it opens,
+                // which has the same title.
+                string[] window = NewWindows(Folder, new string[0]);
                 Start("xdotool", "key", "--window", window[0], "Return").WaitForExit();
-                Start("xdotool", "key", "--window", NewWindows("Convert", window)[0], "Return").WaitForExit();
+                Start("xdotool", "key", "--window", NewWindows(Folder, window)[0], "Return").WaitForExit();
                 if (!program.WaitForExit(60000))
                 {
                     program.Kill();
@@ -181,6 +182,22 @@ namespace ConvertSDFToNoSQL.Tests
                 Assert.Contains("User cancelled database conversion.", output.Result);
                 Assert.True(File.Exists(PathOf("Results.sdf")));
             }
+        }
+
+        [Fact]
+        public void CancelAnsweredYesStopsTheConversionBeforeTheStoreIsReplaced()
+        {
+            ResultsDB.Instance.CompanyListUpdate(new List<Company> { new Company("Earlier", "ID", "Section", "Function") });
+            ResultsDB.Instance.Close();
+            WriteSdf("Results.sdf", "Results16.sql", "WITH RECURSIVE n(i) AS (SELECT 10 UNION ALL SELECT i + 1 FROM n " +
+                "WHERE i < 20000) INSERT INTO Tbl_FitTest (fitTestID, SessionID) SELECT i, 1 FROM n");
+
+            string output = Captured(() => RunWindow(form => form.Close(), "Yes"));
+
+            Assert.Equal(3, Environment.ExitCode);
+            Assert.Contains("User cancelled database conversion.", output);
+            Assert.Equal("Earlier", Stored<Company>("Results").Single().Name);
+            Assert.True(File.Exists(PathOf("Results.sdf")));
         }
 
         [Fact]
@@ -231,24 +248,26 @@ namespace ConvertSDFToNoSQL.Tests
         }
 
         [Fact]
-        public void ManageInvalidIDsReplacesDefaultIdsWithTheLastValidOne()
+        public void ManageInvalidIDsGivesDefaultIdsNewIdsPastTheHighest()
         {
             DataTable table = new DataTable();
             table.Columns.Add("SpeakerID", typeof(int));
-            foreach (int id in new[] { 0, 5, 6 })
+            foreach (int id in new[] { 0, 5, 9, 6 })
             {
                 table.Rows.Add(id);
             }
             EF5DataRowCollection rows = new EF5DataTable(table).Rows;
 
             ManageInvalidIDs<int> ids = new ManageInvalidIDs<int>();
-            Assert.Equal(5, ids.Update(0, rows, "SpeakerID"));
-            Assert.Equal(7, ids.Update(7, rows, "SpeakerID"));
-            Assert.Equal(7, ids.Update(0, rows, "SpeakerID"));
+            Assert.Equal(10, ids.Update(0, rows, "SpeakerID"));
+            Assert.Equal(5, ids.Update(5, rows, "SpeakerID"));
+            Assert.Equal(11, ids.Update(0, rows, "SpeakerID"));
 
-            table.Rows[1][0] = 0;
-            table.Rows[2][0] = 0;
-            Assert.Equal(0, new ManageInvalidIDs<int>().Update(0, rows, "SpeakerID"));
+            foreach (DataRow row in table.Rows)
+            {
+                row[0] = 0;
+            }
+            Assert.Equal(1, new ManageInvalidIDs<int>().Update(0, rows, "SpeakerID"));
         }
     }
 }
