@@ -17,6 +17,12 @@ namespace ConvertSDFToNoSQL.Tests
     public class ResultsTests : Fixture
     {
         /// <summary>
+        /// Adds 20,000 fit tests to the first session, so that a cancel comes while rows are converted.
+        /// </summary>
+        private const string ManyFitTests = "WITH RECURSIVE n(i) AS (SELECT 10 UNION ALL SELECT i + 1 FROM n " +
+            "WHERE i < 20000) INSERT INTO Tbl_FitTest (fitTestID, SessionID) SELECT i, 1 FROM n";
+
+        /// <summary>
         /// Runs the window as Program does, on a thread of its own. With a cancel action, a timer
         /// on the UI thread cancels at once and answers the question through the dialog's button.
         /// Gives the title and the stage text the window closed with.
@@ -162,8 +168,7 @@ namespace ConvertSDFToNoSQL.Tests
         [Fact]
         public void CancelButtonAnsweredYesEndsTheProgram()
         {
-            WriteSdf("Results.sdf", "Results16.sql", "WITH RECURSIVE n(i) AS (SELECT 10 UNION ALL SELECT i + 1 FROM n " +
-                "WHERE i < 20000) INSERT INTO Tbl_FitTest (fitTestID, SessionID) SELECT i, 1 FROM n");
+            WriteSdf("Results.sdf", "Results16.sql", ManyFitTests);
             using (System.Diagnostics.Process program = Start("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ConvertSDFToNoSQL.exe"), Folder))
             {
                 var output = program.StandardOutput.ReadToEndAsync();
@@ -189,8 +194,7 @@ namespace ConvertSDFToNoSQL.Tests
         {
             ResultsDB.Instance.CompanyListUpdate(new List<Company> { new Company("Earlier", "ID", "Section", "Function") });
             ResultsDB.Instance.Close();
-            WriteSdf("Results.sdf", "Results16.sql", "WITH RECURSIVE n(i) AS (SELECT 10 UNION ALL SELECT i + 1 FROM n " +
-                "WHERE i < 20000) INSERT INTO Tbl_FitTest (fitTestID, SessionID) SELECT i, 1 FROM n");
+            WriteSdf("Results.sdf", "Results16.sql", ManyFitTests);
 
             string output = Captured(() => RunWindow(form => form.Close(), "Yes"));
 
