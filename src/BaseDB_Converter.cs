@@ -121,12 +121,12 @@ namespace EARfit5.ConvertSDFToNoSQL
             string nameOnly = Path.ChangeExtension(origDatabaseName, null);
 
             string tempDatabaseName    = EF5FileSecurity.CombinePath(EARfit5.Database.BaseDB.BaseDatabaseDirectory, temporaryDatabaseName);
-            string backupDatabaseName  = EF5FileSecurity.CombinePath(EARfit5.Database.BaseDB.BaseDatabaseDirectory, nameOnly);
+            string origDatabaseDirName = EF5FileSecurity.CombinePath(EARfit5.Database.BaseDB.BaseDatabaseDirectory, nameOnly);
 
-            string backupDirectorySDFName   = EF5FileSecurity.CombinePath(EARfit5.Database.BaseDB.BaseDatabaseDirectory, backupDirectoryName);
-            string backupDatabaseDBName = EF5FileSecurity.CombinePath(backupDirectorySDFName, nameOnly);
+            string backupDBDirectoryName    = EF5FileSecurity.CombinePath(EARfit5.Database.BaseDB.BaseDatabaseDirectory, backupDirectoryName);
+            string backupDatabaseDBName = EF5FileSecurity.CombinePath(backupDBDirectoryName, nameOnly);
 
-            DirectoryInfo origDi = new DirectoryInfo(backupDatabaseName);
+            DirectoryInfo origDi = new DirectoryInfo(origDatabaseDirName);
             DirectoryInfo tempDi = new DirectoryInfo(tempDatabaseName);
 
             //-------------------------------------------------------------------------------------------------------------
@@ -146,7 +146,7 @@ namespace EARfit5.ConvertSDFToNoSQL
 
                 // The existing model store is copied into temp so the conversion adds to it rather
                 // than starting from empty data.
-                if (Directory.Exists(backupDatabaseName))
+                if (Directory.Exists(origDatabaseDirName))
                 {
                     // Copy to new database then reopen new copy
                     foreach (FileInfo fi in origDi.GetFiles())
@@ -197,8 +197,8 @@ namespace EARfit5.ConvertSDFToNoSQL
                         Directory.Delete(backupDatabaseDBName);
                     }
 
-                    EARfit5.Database.BaseDB.CreateDirectory(backupDirectorySDFName);
-                    Directory.Move(backupDatabaseName, backupDatabaseDBName);
+                    EARfit5.Database.BaseDB.CreateDirectory(backupDBDirectoryName);
+                    Directory.Move(origDatabaseDirName, backupDatabaseDBName);
                 }
             }
             catch (Exception ex)
@@ -304,9 +304,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                         continue;
                     }
 
-                    DateTime before = DateTime.Now;
                     bool success = d.ProcessConversion(connection, transaction);
-                    DateTime after = DateTime.Now;
 
                     if (!success)
                     {
