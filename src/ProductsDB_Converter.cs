@@ -59,7 +59,7 @@ namespace EARfit5.ConvertSDFToNoSQL
 
 		/// <summary>
 		/// Images must be read before filters, families, products and test plugs, because those
-		/// sections look up their ImageID in productDictionary. Moving them earlier would make
+		/// sections look up their ImageID in imageDictionary. Moving them earlier would make
 		/// every lookup fail.
 		/// </summary>
 		internal override void ConvertDataSetToModels(IAmConverterLogger logger, EF5.DataTables.EF5DataSet ds)
@@ -89,7 +89,7 @@ namespace EARfit5.ConvertSDFToNoSQL
 			EF5DataTable sdfImageTable = ds.Tables["Tbl_ProductImages"];
 			// Keyed by ImageID. Add throws on a duplicate ImageID, so one repeated ID in the
 			// source stops the whole run.
-			Dictionary<long, ProductImage> productDictionary = new Dictionary<long, ProductImage>();
+			Dictionary<long, ProductImage> imageDictionary = new Dictionary<long, ProductImage>();
 			List<ProductImage> images = new List<ProductImage>();
 
 			foreach (EF5DataRow sdfRow in sdfImageTable.Rows)
@@ -102,7 +102,7 @@ namespace EARfit5.ConvertSDFToNoSQL
 				nextImage.ImageLarge = HandleNull<byte[]>(sdfRow["ImageLarge"]);
 
 				images.Add(nextImage);
-				productDictionary.Add(nextImage.Id, nextImage);
+				imageDictionary.Add(nextImage.Id, nextImage);
 			}
 
 			ProductsDB.Instance.ProductImageListUpdate(images);
@@ -124,7 +124,7 @@ namespace EARfit5.ConvertSDFToNoSQL
 				filters.Add(nextFilter);
 				// Throws KeyNotFoundException if the filter names an ImageID that is not in
 				// Tbl_ProductImages.
-				var image = productDictionary[nextFilter.ImageID];
+				var image = imageDictionary[nextFilter.ImageID];
 
 				// The file name comes from the caption, so two rows whose captions clean up to the
 				// same name write the same file, and the later row wins.
@@ -192,7 +192,7 @@ namespace EARfit5.ConvertSDFToNoSQL
 				nextProductFamily.ImageID = (int)sdfRow["ImageID"];
 
 				productFamilies.Add(nextProductFamily);
-				var image = productDictionary[nextProductFamily.ImageID];
+				var image = imageDictionary[nextProductFamily.ImageID];
 
 				SaveImages("Family", FindName(nextProductFamily.DefaultCaption, nextProductFamily.LanguageDBField), image);
 			}
@@ -223,7 +223,7 @@ namespace EARfit5.ConvertSDFToNoSQL
 				nextProduct.ProductNRR = HandleNull<float>(sdfRow["ProductNRR"]);
 
 				products.Add(nextProduct);
-				var image = productDictionary[nextProduct.ImageID];
+				var image = imageDictionary[nextProduct.ImageID];
 
 				SaveImages("Product", FindName(nextProduct.DefaultCaption, nextProduct.LanguageDBField), image);
 			}
@@ -265,7 +265,7 @@ namespace EARfit5.ConvertSDFToNoSQL
 				nextTestPlug.ImageID = (int)sdfRow["ImageID"];
 
 				testPlugs.Add(nextTestPlug);
-				var image = productDictionary[nextTestPlug.ImageID];
+				var image = imageDictionary[nextTestPlug.ImageID];
 
 				SaveImages("TestPlugs", FindName(nextTestPlug.DefaultCaption, nextTestPlug.LanguageDBField), image);
 			}
