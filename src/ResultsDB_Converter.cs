@@ -168,13 +168,13 @@ namespace EARfit5.ConvertSDFToNoSQL
 
                         // The empty string is passed both here and to ProcessDatabaseChangeRequests
                         // below.
-                        DatabaseChangeRequest[] rrmt = ResultsDatabaseConverter.BuildCommands(string.Empty);
+                        DatabaseChangeRequest[] changeRequests = ResultsDatabaseConverter.BuildCommands(string.Empty);
 
                         // A connection is taken from the pool after it was closed and is disposed once
                         // the change requests have run.
                         using (IDbConnection dbConnection = pool.Connection)
                         {
-                            this.ProcessDatabaseChangeRequests(rrmt, dbConnection, string.Empty);
+                            this.ProcessDatabaseChangeRequests(changeRequests, dbConnection, string.Empty);
                         }
                     }
 
@@ -227,7 +227,7 @@ namespace EARfit5.ConvertSDFToNoSQL
             foreach (EF5DataRow r in tbl_VersionResults.Rows)
             {
                 // LastSyncDate is set to DateTime.MinValue on every converted version row.
-                var old = new VersionResults()
+                var newVersion = new VersionResults()
                 {
                     Major = this.HandleNull<int>(r["Major"]),
                     Minor = this.HandleNull<int>(r["Minor"]),
@@ -235,7 +235,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                     LastSyncDate = DateTime.MinValue
                 };
                 
-                newVersionsResults.Add(old);
+                newVersionsResults.Add(newVersion);
 
                 SetStageElementProgress(logger, i++);
             }
@@ -520,11 +520,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                     {
                         // When exactly one speaker was counted, the lookup holds at least that
                         // speaker, so First does not fail here.
-                        int? firstSpeakerID = speakerLookup?.First().Key;
-                        if (firstSpeakerID.HasValue)
-                        {
-                            speakerID = firstSpeakerID.Value;
-                        }
+                        speakerID = speakerLookup.First().Key;
                     }
                     else
                     {
