@@ -17,12 +17,12 @@ namespace EARfit5.ConvertSDFToNoSQL
         private static readonly DateTime MinSQLTimeUtc = new DateTime(1753, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         /// <summary>
-        /// Returns the full list of upgrade steps on every call. schemaVersion is placed directly
+        /// Returns the full list of upgrade steps on every call. schemaName is placed directly
         /// in front of the table name in the raw DELETE text, so it must be empty or end in its own
         /// separator. For example "dbo." gives "DELETE FROM dbo.[Tbl_MicrophoneBaseline] ...". The
-        /// typed requests do not receive schemaVersion.
+        /// typed requests do not receive schemaName.
         /// </summary>
-        public static DatabaseChangeRequest[] BuildCommands(string schemaVersion)
+        public static DatabaseChangeRequest[] BuildCommands(string schemaName)
         {
             // Order matters: each request depends on the ones before it. MicrophoneSensitivity
             // must be renamed before ReferenceMicrophoneSensitivity is duplicated, VectorIndex
@@ -37,7 +37,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                 new CreateDatabaseColumnRequestWithDefaultData("Tbl_Microphone", "CalibrationDate", typeof(DateTime), 0, false, MinSQLTimeUtc, true),
                 new CreateDatabaseColumnRequestWithDefaultData("Tbl_Microphone", "BaselineCaptured", typeof(DateTime), 0, false, MinSQLTimeUtc, true),
                 new RenameDatabaseColumnRequest("Tbl_MicrophoneBaseline", "VectorIndex", "Frequency", typeof(Int32), 0, false),
-                new ExecuteGenericQueryRequest(String.Format("DELETE FROM {0}[Tbl_MicrophoneBaseline] WHERE [Frequency]=8", schemaVersion)), // Remove 8 kHz points
+                new ExecuteGenericQueryRequest(String.Format("DELETE FROM {0}[Tbl_MicrophoneBaseline] WHERE [Frequency]=8", schemaName)), // Remove 8 kHz points
                 new ChangeColumnTypeCommandRequest("Tbl_MicrophoneBaseline", "Baseline", typeof(double), 0, false),
                 new DuplicateDatabaseColumnRequest("Tbl_MicrophoneBaseline", "Baseline", "Calibration", typeof(double), 0, false),
 
@@ -274,7 +274,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                 new DeleteDatabaseColumnRequest("Tbl_FitTest", "MinimumSPLToForceRetryFitTest"),
 
                 // Added column to microphone table to count the fit tests.
-                new CreateDatabaseColumnRequestWithDefaultData("Tbl_Microphone", "FitTestCount", typeof(Int32), 0, false, (Int32)0, false),
+                new CreateDatabaseColumnRequestWithDefaultData("Tbl_Microphone", "FitTestCount", typeof(Int32), 0, false, 0, false),
             };
 
             // The array is built fresh on each call, so callers may alter it without affecting
