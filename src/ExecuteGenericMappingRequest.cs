@@ -14,7 +14,7 @@ namespace EARfit5.ConvertSDFToNoSQL
         internal String FromMappingColumn;
         internal String ToMappingColumn;
 
-        internal String FromOuputColumn;
+        internal String FromOutputColumn;
         internal String ToOutputColumn;
 
         public override string ToString()
@@ -22,7 +22,7 @@ namespace EARfit5.ConvertSDFToNoSQL
             // Reads as: the target output column takes the source output value where the target
             // mapping column equals the source mapping column.
             return string.Format("[{1}].[{5}] <-- [{0}].[{4}] WHEN [{1}].[{3}] == [{0}].[{2}]",
-                FromTableName, ToTableName,FromMappingColumn, ToMappingColumn, FromOuputColumn, ToOutputColumn);
+                FromTableName, ToTableName,FromMappingColumn, ToMappingColumn, FromOutputColumn, ToOutputColumn);
         }
     }
 
@@ -52,7 +52,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                 // The selected column order (mapping column first, then output column) must match
                 // the parameter order used in the update below.
                 string selectQuery = string.Format("SELECT [{2}], [{3}] FROM {0}[{1}]", DatabaseChangeRequest.SchemaName,
-                    mapping.FromTableName, mapping.FromMappingColumn, mapping.FromOuputColumn);
+                    mapping.FromTableName, mapping.FromMappingColumn, mapping.FromOutputColumn);
                 EF5DataRowCollection fromRows = ExecuteQuery(connection, trans, selectQuery).Rows;
 
                 foreach (EF5DataRow row in fromRows)

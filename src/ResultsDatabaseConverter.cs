@@ -98,15 +98,14 @@ namespace EARfit5.ConvertSDFToNoSQL
                     // Serial Number
                     new UpdateMapping()
                     {
-                        // Each mapping copies FromOuputColumn from the row whose FromMappingColumn
+                        // Each mapping copies FromOutputColumn from the row whose FromMappingColumn
                         // equals the target's ToMappingColumn. Left and right are separate entries
-                        // because a session refers to two microphones by different ID columns. The
-                        // property name FromOuputColumn is spelled as the mapping type defines it.
+                        // because a session refers to two microphones by different ID columns.
                         FromTableName = "Tbl_Microphone",
                         ToTableName = "Tbl_Session",
                         FromMappingColumn = "MicrophoneID",
                         ToMappingColumn = "LeftMicrophoneID",
-                        FromOuputColumn = "MicrophoneSN",
+                        FromOutputColumn = "MicrophoneSN",
                         ToOutputColumn = "LeftMicrophoneSerialNumber",
                     },
                     new UpdateMapping()
@@ -115,7 +114,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                         ToTableName = "Tbl_Session",
                         FromMappingColumn = "MicrophoneID",
                         ToMappingColumn = "RightMicrophoneID",
-                        FromOuputColumn = "MicrophoneSN",
+                        FromOutputColumn = "MicrophoneSN",
                         ToOutputColumn = "RightMicrophoneSerialNumber",
                     },
 
@@ -126,7 +125,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                         ToTableName = "Tbl_Session",
                         FromMappingColumn = "MicrophoneID",
                         ToMappingColumn = "LeftMicrophoneID",
-                        FromOuputColumn = "ReferenceMicrophoneSensitivity",
+                        FromOutputColumn = "ReferenceMicrophoneSensitivity",
                         ToOutputColumn = "LeftMicrophoneReferenceSensitivity",
                     },
                     new UpdateMapping()
@@ -135,7 +134,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                         ToTableName = "Tbl_Session",
                         FromMappingColumn = "MicrophoneID",
                         ToMappingColumn = "RightMicrophoneID",
-                        FromOuputColumn = "ReferenceMicrophoneSensitivity",
+                        FromOutputColumn = "ReferenceMicrophoneSensitivity",
                         ToOutputColumn = "RightMicrophoneReferenceSensitivity",
                     },
 
@@ -146,7 +145,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                         ToTableName = "Tbl_Session",
                         FromMappingColumn = "MicrophoneID",
                         ToMappingColumn = "LeftMicrophoneID",
-                        FromOuputColumn = "MeasurementMicrophoneSensitivity",
+                        FromOutputColumn = "MeasurementMicrophoneSensitivity",
                         ToOutputColumn = "LeftMicrophoneMeasurementSensitivity",
                     },
                     new UpdateMapping()
@@ -155,7 +154,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                         ToTableName = "Tbl_Session",
                         FromMappingColumn = "MicrophoneID",
                         ToMappingColumn = "RightMicrophoneID",
-                        FromOuputColumn = "MeasurementMicrophoneSensitivity",
+                        FromOutputColumn = "MeasurementMicrophoneSensitivity",
                         ToOutputColumn = "RightMicrophoneMeasurementSensitivity",
                     },
 
@@ -166,7 +165,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                         ToTableName = "Tbl_Session",
                         FromMappingColumn = "MicrophoneID",
                         ToMappingColumn = "LeftMicrophoneID",
-                        FromOuputColumn = "CalibrationDate",
+                        FromOutputColumn = "CalibrationDate",
                         ToOutputColumn = "LeftMicrophoneCalibrationDate",
                     },
                     new UpdateMapping()
@@ -175,7 +174,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                         ToTableName = "Tbl_Session",
                         FromMappingColumn = "MicrophoneID",
                         ToMappingColumn = "RightMicrophoneID",
-                        FromOuputColumn = "CalibrationDate",
+                        FromOutputColumn = "CalibrationDate",
                         ToOutputColumn = "RightMicrophoneCalibrationDate",
                     },
                 }),
@@ -209,7 +208,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                         ToTableName = "Tbl_Session",
                         FromMappingColumn = "SpeakerID",
                         ToMappingColumn = "SpeakerID",
-                        FromOuputColumn = "SpeakerSN",
+                        FromOutputColumn = "SpeakerSN",
                         ToOutputColumn = "PCBSerialNumber",
                     },
 
@@ -220,7 +219,7 @@ namespace EARfit5.ConvertSDFToNoSQL
                         ToTableName = "Tbl_Session",
                         FromMappingColumn = "SpeakerID",
                         ToMappingColumn = "SpeakerID",
-                        FromOuputColumn = "InspectionDate",
+                        FromOutputColumn = "InspectionDate",
                         ToOutputColumn = "PCBInspectionDate",
                     },
                 }),
