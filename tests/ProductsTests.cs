@@ -108,6 +108,19 @@ namespace ConvertSDFToNoSQL.Tests
             Assert.Equal(0, Run(out output, Folder, "yes"));
             Assert.True(File.Exists(PathOf("Products.sdf")));
             Assert.False(Directory.Exists(PathOf("Products")));
+
+            // A folder named relative to the working directory holds the new store.
+            string workingDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetDirectoryName(Folder);
+            try
+            {
+                Assert.Equal(0, Run(out output, Path.GetFileName(Folder), "true"));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingDirectory;
+            }
+            Assert.Equal(2, Stored<Product>("Products").Count);
         }
 
         [Fact]

@@ -13,10 +13,17 @@ namespace EARfit5.Database
         /// </summary>
         public static bool ConversionInProgress { get; set; }
 
+        private static string _baseDatabaseDirectory;
+
         /// <summary>
-        /// The database folder that every name and store is relative to.
+        /// The database folder that every name and store is relative to, as a full path, so that
+        /// a name made from it is rooted.
         /// </summary>
-        public static string BaseDatabaseDirectory { get; set; }
+        public static string BaseDatabaseDirectory
+        {
+            get { return _baseDatabaseDirectory; }
+            set { _baseDatabaseDirectory = Path.GetFullPath(value); }
+        }
 
         /// <summary>
         /// The legacy file of a database name: the name in BaseDatabaseDirectory with the .sdf
